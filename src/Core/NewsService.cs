@@ -12,7 +12,8 @@ namespace ZenbeTra.Core;
 public sealed class NewsService
 {
     private readonly HttpClient _http;
-    public NewsService(HttpClient http) => _http = http;
+    private readonly string _apiUrl;
+    public NewsService(HttpClient http, string apiUrl) { _http = http; _apiUrl = apiUrl; }
 
     /// <summary>Holt die Startseitennews; faellt bei Netzfehlern auf den Cache und zuletzt auf die übergebene Liste zurueck.</summary>
     public async Task<List<NewsItem>> LoadAsync(IEnumerable<NewsItem>? fallback = null)
@@ -23,7 +24,7 @@ public sealed class NewsService
         {
             // One token bounds both the header wait and the body read, six seconds in total.
             using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(6));
-            using var response = await _http.GetAsync("https://evvarex.example/api/news.php", cancel.Token);
+            using var response = await _http.GetAsync(_apiUrl.TrimEnd('/') + "/news.php", cancel.Token);
             response.EnsureSuccessStatusCode();
             body = await response.Content.ReadAsStringAsync(cancel.Token);
             // The same 262,144-byte limit (256 KiB) guards the cache read below.

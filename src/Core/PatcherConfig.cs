@@ -53,6 +53,9 @@ public sealed class PatcherConfig
     public string WebsiteUrl { get; set; } = "https://evvarex.example";
     public string DiscordUrl { get; set; } = "";
     public bool AllowStartWithoutTicket { get; set; } = true;
+    /// <summary>Spielserver, dessen Erreichbarkeit das Fenster anzeigt.</summary>
+    public string ServerHost { get; set; } = "203.0.113.10";
+    public int ServerPort { get; set; } = 11002;
 }
 
 public static class Json

@@ -104,7 +104,7 @@ public partial class MainWindow : Window
     public MainWindow(bool onlineNews)
     {
         _cfg = PatcherConfig.Load();
-        _news = new NewsService(Http);
+        _news = new NewsService(Http, _cfg.ApiUrl);
         _onlineNews = onlineNews;
         InitializeComponent();
         // Leaves 20 px spare on small work areas, e.g. an 800 px wide area gives a 780 px window.
@@ -199,7 +199,7 @@ public partial class MainWindow : Window
         try
         {
             using var c = new TcpClient();
-            var t = c.ConnectAsync("203.0.113.10", 11002);
+            var t = c.ConnectAsync(_cfg.ServerHost, _cfg.ServerPort);
             // A connect slower than 3 s counts as offline, and leaving the using disposes the
             // client. A failed connect completes first but leaves Connected false.
             bool up = await Task.WhenAny(t, Task.Delay(3000)) == t && c.Connected;
