@@ -48,6 +48,14 @@ internal sealed class StubServer : IDisposable
         File.WriteAllText(full, content);
     }
 
+    /// <summary>Rewrites a file of the same size and keeps its write time, so only a forced hash sees the change.</summary>
+    public static void ChangeInPlace(string full, string content)
+    {
+        var written = File.GetLastWriteTimeUtc(full);
+        File.WriteAllText(full, content);
+        File.SetLastWriteTimeUtc(full, written);
+    }
+
     public static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);

@@ -7,13 +7,15 @@ public class PatchTests
 {
     private static readonly Progress<Progress> NoProgress = new();
 
+    private static readonly (string Name, string Content)[] Files =
+        { ("a.txt", "alpha"), ("b.txt", "bravo"), ("c.txt", "charlie"), ("keep.cfg", "server"), ("new.cfg", "server") };
+
     private static StubServer GameServer()
     {
         var server = new StubServer("""
             { "version": "1.0", "files": [ { "path": "game/keep.cfg", "once": true }, { "path": "game/new.cfg", "once": true } ] }
             """);
-        foreach (var (name, content) in new[] { ("a.txt", "alpha"), ("b.txt", "bravo"), ("c.txt", "charlie"), ("keep.cfg", "server"), ("new.cfg", "server") })
-            server.Serve("game/" + name, content);
+        foreach (var (name, content) in Files) server.Serve("game/" + name, content);
         return server.Start();
     }
 
@@ -40,15 +42,12 @@ public class PatchTests
     public async Task Repair_FindsInPlaceChangeThatQuickCheckServesFromCache()
     {
         using var server = GameServer();
-        foreach (var (name, content) in new[] { ("a.txt", "alpha"), ("b.txt", "bravo"), ("c.txt", "charlie"), ("keep.cfg", "x"), ("new.cfg", "x") })
-            StubServer.Write(StubServer.Game("game/" + name), content);
+        foreach (var (name, content) in Files) StubServer.Write(StubServer.Game("game/" + name), content);
         var update = new UpdateService(server.Config, StubServer.Http);
         Assert.Empty(await update.FindOutdatedAsync(deep: false, NoProgress));
 
         var file = StubServer.Game("game/b.txt");
-        var written = File.GetLastWriteTimeUtc(file);
-        File.WriteAllText(file, "BRAVO");
-        File.SetLastWriteTimeUtc(file, written);
+        StubServer.ChangeInPlace(file, "BRAVO");
 
         Assert.Empty(await update.FindOutdatedAsync(deep: false, NoProgress));
         var outdated = await update.FindOutdatedAsync(deep: true, NoProgress);

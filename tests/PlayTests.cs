@@ -17,9 +17,7 @@ public class PlayTests
         var client = StubServer.Game("game/client.bin");
         StubServer.Write(client, "original");
         await update.FindOutdatedAsync(deep: false, new Progress<Progress>());
-        var written = File.GetLastWriteTimeUtc(client);
-        File.WriteAllText(client, "ORIGINAL");
-        File.SetLastWriteTimeUtc(client, written);
+        StubServer.ChangeInPlace(client, "ORIGINAL");
         StubServer.Write(StubServer.Game("game/sub/hook.DLL"), "foreign");
         StubServer.Write(StubServer.Game("_quarantine/game/sub/hook.DLL"), "quarantined before");
 
