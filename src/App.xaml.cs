@@ -8,7 +8,7 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         DispatcherUnhandledException += OnUnhandled;
-        Log.Info("Patcher 2.0.2 gestartet");
+        Log.Info($"Patcher {PatcherConfig.Version} gestartet");
         base.OnStartup(e);
     }
 

@@ -92,7 +92,7 @@ public partial class MainWindow : Window
             ConnectTimeout = TimeSpan.FromSeconds(10)
         })
         { Timeout = TimeSpan.FromMinutes(30) };
-        h.DefaultRequestHeaders.UserAgent.ParseAdd("ZenbeTra/2.0.2");
+        h.DefaultRequestHeaders.UserAgent.ParseAdd("ZenbeTra/" + PatcherConfig.Version);
         return h;
     }
 
@@ -113,7 +113,7 @@ public partial class MainWindow : Window
         _update = new UpdateService(_cfg, Http);
         _integrity = new IntegrityService(_update);
         _launch = new LaunchService(_cfg, Http);
-        VersionText.Text = "Patcher 2.0.2";
+        VersionText.Text = "Patcher " + PatcherConfig.Version;
         DiscordButton.Visibility = string.IsNullOrEmpty(_cfg.DiscordUrl) ? Visibility.Collapsed : Visibility.Visible;
         // Server and news checks run unawaited, so a slow host does not hold up the first quick
         // update.
