@@ -32,11 +32,10 @@ public partial class DisplaySettingsWindow : Window
 
     private void OnModeChanged(object sender, SelectionChangedEventArgs e)
     {
-        // Index 1 is the borderless entry, which shows the desktop resolution instead of the
-        // picker.
-        bool full = ModePicker.SelectedIndex == 1;
-        ResolutionPicker.Visibility = full ? Visibility.Collapsed : Visibility.Visible;
-        DesktopResolutionText.Visibility = full ? Visibility.Visible : Visibility.Collapsed;
+        // The borderless entry shows the desktop resolution instead of the picker.
+        bool borderless = (DisplayMode)ModePicker.SelectedIndex == DisplayMode.Borderless;
+        ResolutionPicker.Visibility = borderless ? Visibility.Collapsed : Visibility.Visible;
+        DesktopResolutionText.Visibility = borderless ? Visibility.Visible : Visibility.Collapsed;
     }
 
     private void OnSave(object sender, RoutedEventArgs e)
