@@ -163,7 +163,7 @@ public sealed class UpdateService
                     return Task.FromResult(true);
                 }, f.Path, p, ct, replacing: true);
             }
-            finally { try { File.Delete(tmp); } catch (IOException io) { Log.Warn("Temporäre Datei konnte nicht entfernt werden: " + io.Message); } catch (UnauthorizedAccessException ip) { Log.Warn("Temporäre Datei konnte nicht entfernt werden: " + ip.Message); } }
+            finally { try { File.Delete(tmp); } catch (IOException io) { Log.Warn("Temporäre Datei konnte nicht entfernt werden: " + io.Message); } catch (UnauthorizedAccessException denied) { Log.Warn("Temporäre Datei konnte nicht entfernt werden: " + denied.Message); } }
             Hasher.Forget(f.Path);
             Log.Info("Aktualisiert: " + f.Path);
         }

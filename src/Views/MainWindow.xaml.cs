@@ -204,9 +204,9 @@ public partial class MainWindow : Window
             // client. A failed connect completes first but leaves Connected false.
             bool up = await Task.WhenAny(t, Task.Delay(3000)) == t && c.Connected;
             ServerText.Text = up ? "● Server online" : "● Server offline";
-            ServerText.Foreground = (System.Windows.Media.Brush)FindResource(up ? "Ok" : "Danger");
+            ServerText.Foreground = (Brush)FindResource(up ? "Ok" : "Danger");
         }
-        catch { ServerText.Text = "● Server offline"; ServerText.Foreground = (System.Windows.Media.Brush)FindResource("Danger"); }
+        catch { ServerText.Text = "● Server offline"; ServerText.Foreground = (Brush)FindResource("Danger"); }
     }
 
     private async void OnPlay(object sender, RoutedEventArgs e)
@@ -288,7 +288,7 @@ public partial class MainWindow : Window
     private void OnWebsite(object sender, RoutedEventArgs e) => OpenUrl(_cfg.WebsiteUrl);
     private void OnDiscord(object sender, RoutedEventArgs e) => OpenUrl(_cfg.DiscordUrl);
     private void OnDrag(object sender, MouseButtonEventArgs e) { if (e.ButtonState == MouseButtonState.Pressed) DragMove(); }
-    private void OnMinimize(object sender, RoutedEventArgs e) => WindowState = System.Windows.WindowState.Minimized;
+    private void OnMinimize(object sender, RoutedEventArgs e) => WindowState = WindowState.Minimized;
     private void OnClose(object sender, RoutedEventArgs e) => Close();
 
     public static void OpenUrl(string? url)
